@@ -1616,7 +1616,9 @@ namespace LorbeVan
                     bOk = (response.ResponseStatus == FileTransfer.RESPONSE_STATUS_SUCCESS);
                     if (!bOk)
                     {
-                        OnboardInstallFailedCopies.Add(new OnboardInstallFailedFileInfo() { FileName = RelativePath, ErrorMsg = response.Message });
+                        DispatchInvoke(() => {
+                            OnboardInstallFailedCopies.Add(new OnboardInstallFailedFileInfo() { FileName = RelativePath, ErrorMsg = response.Message });
+                        });
                         return;
                     }
                 }

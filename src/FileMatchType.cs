@@ -1,0 +1,9 @@
+namespace LorbeVan
+{
+    public enum FileMatchType
+    {
+        NoMatch,
+        MatchNameOnly,
+        MatchNameAndDate
+    }
+}

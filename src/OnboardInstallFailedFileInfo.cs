@@ -1,0 +1,8 @@
+namespace LorbeVan
+{
+    public class OnboardInstallFailedFileInfo
+    {
+        public string FileName { get; set; }
+        public string ErrorMsg { get; set; }
+    }
+}
