@@ -363,7 +363,7 @@ namespace LorbeVan
                 {
                     string IpAddr = savedSettings.IpAddress.ToString();
                     string Gateway = savedSettings.Gateway?.ToString();
-                    DoNetsh($"interface ip set address \"{savedSettings.InterfaceName}\" static {IpAddr} {SubnetMask} {Gateway} 1");
+                    DoNetsh($"interface ip set address \"{savedSettings.InterfaceName}\" static {IpAddr} {SubnetMask}" + (Gateway == null ? "" : $" {Gateway} 1"));
                     Console.WriteLine("Restored network settings to static IP.");
                 }
                 else
@@ -383,13 +383,14 @@ namespace LorbeVan
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            var process = new System.Diagnostics.Process
+            using (var process = new System.Diagnostics.Process
             {
                 StartInfo = psi
-            };
-
-            process.Start();
-            process.WaitForExit();
+            })
+            {
+                process.Start();
+                process.WaitForExit();
+            }
         }
 
         private void SetToDhcp()
@@ -587,6 +588,7 @@ namespace LorbeVan
                 return;
             }
 
+            bool bOk = true;
             foreach (var item in LocalFiles)
             {
                 if (item.IsSelected)
@@ -605,6 +607,7 @@ namespace LorbeVan
                     }
                     catch
                     {
+                        bOk = false;
                     }
                 }
             }
@@ -620,7 +623,7 @@ namespace LorbeVan
             }
             
             DispatchInvoke(() => {
-                MessageBox.Show(Properties.Resources.TransferComplete);
+                MessageBox.Show(bOk ? Properties.Resources.TransferComplete : Properties.Resources.AnErrorOccurredDuringTransfer);
             });
         }
 
@@ -642,6 +645,7 @@ namespace LorbeVan
                 return;
             }
 
+            bool bOk = true;
             foreach (var item in RemoteFiles)
             {
                 if (item.IsSelected)
@@ -662,6 +666,7 @@ namespace LorbeVan
                     }
                     catch
                     {
+                        bOk = false;
                     }
                 }
             }
@@ -678,7 +683,7 @@ namespace LorbeVan
             }
 
             DispatchInvoke(() => {
-                MessageBox.Show(Properties.Resources.TransferComplete);
+                MessageBox.Show(bOk ? Properties.Resources.TransferComplete : Properties.Resources.AnErrorOccurredDuringTransfer);
             });
         }
 
@@ -1017,7 +1022,9 @@ namespace LorbeVan
         private void DoDetectRemote()
         {
             UpdateLocalIPs();
-            CreateServiceHost();
+            DispatchInvoke(() => {
+                CreateServiceHost();
+            });
             DoDetect();
         }
 
@@ -1102,7 +1109,14 @@ namespace LorbeVan
 
                 StatusText = "Connecting to: " + RemoteIPAddressStr + "...";
 
-                _client?.Open();
+                try
+                {
+                    _client?.Open();
+                }
+                catch
+                {
+                    _client.Abort();
+                }
 
                 if ((_client != null) && (_client.State == CommunicationState.Opened))
                 {
@@ -1448,8 +1462,11 @@ namespace LorbeVan
                         MessageBox.Show("Transfer cancelled.");
                     });
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    DispatchInvoke(() => {
+                        MessageBox.Show(Properties.Resources.AnErrorOccurredDuringTransfer + Environment.NewLine + Environment.NewLine + ex.Message);
+                    });
                 }
                 finally
                 {
@@ -1622,9 +1639,13 @@ namespace LorbeVan
                         return;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    bOk = false;
+                    DispatchInvoke(() => {
+                        OnboardInstallFailedCopies.Add(new OnboardInstallFailedFileInfo() { FileName = f.FullName.Replace(BaseInstallFolder, ""), ErrorMsg = ex.Message });
+                    });
+                    return;
                 }
             }
 
