@@ -395,10 +395,10 @@ namespace LorbeVan
 
         private void SetToDhcp()
         {
-            string ExeFolder = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+            string ExeName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             string ExeLocation = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
 
-            DoNetsh($"advfirewall firewall add rule name=\"{ExeFolder}\" dir=in action=allow program=\"{ExeLocation}\" enable=yes");
+            DoNetsh($"advfirewall firewall add rule name=\"{ExeName}\" dir=in action=allow program=\"{ExeLocation}\" enable=yes");
 
             StatusText = $"Updating {_networkSettings.Count} network adapter(s)...";
             foreach (KeyValuePair<string, NetworkSettings> ThisNetworkSettings in _networkSettings)
@@ -1846,9 +1846,9 @@ namespace LorbeVan
 
             try
             {
-                string NewFolderPath = GetPathInsideFolder(LocalWorkingDirectory, FileToPull);
-                ret.Content = File.ReadAllBytes(NewFolderPath);
-                ret.LastWriteTime = File.GetLastWriteTime(NewFolderPath);
+                string FilePath = GetPathInsideFolder(LocalWorkingDirectory, FileToPull);
+                ret.Content = File.ReadAllBytes(FilePath);
+                ret.LastWriteTime = File.GetLastWriteTime(FilePath);
             }
             catch(Exception ex)
             {
