@@ -1610,9 +1610,8 @@ namespace LorbeVan
                 token.ThrowIfCancellationRequested();
 
                 FilesTransferred++;
-                int FileCompleteIndex = FilesTransferred;
                 int percent = (int)(((double)FilesTransferred / TotalNumFiles) * 100);
-                progress.Report((percent, $"Transferring item {FileCompleteIndex} of {TotalNumFiles}: {f.Name}"));
+                progress.Report((percent, $"Transferring item {FilesTransferred} of {TotalNumFiles}: {f.Name}"));
 
                 try
                 {
@@ -1626,9 +1625,7 @@ namespace LorbeVan
                     };
                     FileTransferResponse response = _client.Ch.PushOnboardInstallFile(request);
 
-                    var OkMsg = (response.ResponseStatus == FileTransfer.RESPONSE_STATUS_SUCCESS ? string.Format(Properties.Resources.FileTransferStatus_SuccessFmt, f.Name) : string.Format(Properties.Resources.FileTransferStatus_FailedFmt, f.Name));
-
-                    StatusText = OkMsg;
+                    StatusText = (response.ResponseStatus == FileTransfer.RESPONSE_STATUS_SUCCESS ? string.Format(Properties.Resources.FileTransferStatus_SuccessFmt, f.Name) : string.Format(Properties.Resources.FileTransferStatus_FailedFmt, f.Name));
 
                     bOk = (response.ResponseStatus == FileTransfer.RESPONSE_STATUS_SUCCESS);
                     if (!bOk)
